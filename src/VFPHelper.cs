@@ -26,7 +26,7 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// <summary>
         /// 执行增、删、改（一条）
         /// </summary>
-        public static int Update(string sql, SqlParameter[] param = null)
+        public static int Update(string sql, OleDbParameter[] param = null)
         {
             using (OleDbConnection conn = new OleDbConnection(connString))
             {
@@ -55,7 +55,7 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// <summary>
         /// 获取单一值
         /// </summary>
-        public static object GetSingleResult(string sql, SqlParameter[] param = null)
+        public static object GetSingleResult(string sql, OleDbParameter[] param = null)
         {
             using (OleDbConnection conn = new OleDbConnection(connString))
             {
@@ -84,7 +84,7 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// <summary>
         /// 返回DataTable
         /// </summary>
-        public static DataTable GetDataTable(string sql, SqlParameter[] param = null)
+        public static DataTable GetDataTable(string sql, OleDbParameter[] param = null)
         {
             using (OleDbConnection conn = new OleDbConnection(connString))
             {
@@ -225,13 +225,13 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// <summary>
         /// 显示前10000数据到DataTable
         /// </summary>
-        public static DataTable GetDbfTop1000ToDT(string openFilePath, SqlParameter[] param = null)
+        public static DataTable GetDbfTop1000ToDT(string openFilePath, OleDbParameter[] param = null)
         {
             DataTable dtWhere1 = VFPHelper.GetDataTable("select * from " + openFilePath + " where 1 = 2");  //提高读取效率
             List<string> columnsNames = VFPHelper.GetColumnsByDataTable(dtWhere1); //获取dbf中所有列的名称（注意：dbf中没有定义主键，按第一列排序）
             if (columnsNames.Count > 0)
             {
-                return VFPHelper.GetDataTable("select * top 10000 from " + openFilePath + " order by " + columnsNames[0]);
+                return VFPHelper.GetDataTable("select top 10000 * from " + openFilePath + " order by " + columnsNames[0]);
             }
             return dtWhere1;
         }
@@ -494,7 +494,7 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// <summary>
         /// 执行增、删、改事务
         /// </summary>
-        public static bool ExecuteTransaction(string[] sql, params SqlParameter[] paras)
+        public static bool ExecuteTransaction(string[] sql, params OleDbParameter[] paras)
         {
             bool blResult = false;
             using (OleDbConnection conn = new OleDbConnection(connString))
