@@ -177,8 +177,8 @@ namespace BRIVEVAN.Framework.ControlUtil
                     dataType.新字段类型 = dataType.原字段类型;
                     if (columnType.ToString().ToLower() == "decimal")//原字段类型数值型
                     {
-                        decimal maxLength = dt.AsEnumerable().Select(p => p.Field<decimal>(dataType.原字段名称)).Max();
-                        dataType.原字段宽度 = ((Int32)maxLength).ToString().Length; 
+                        int maxLength = dt.AsEnumerable().Select(p => decimal.Truncate(p.Field<decimal?>(dataType.原字段名称) ?? 0).ToString().Length).Max();
+                        dataType.原字段宽度 = maxLength;
                         double value;
                         double.TryParse(dt.Rows[0][i].ToString(), out value);
                         dataType.原字段小数位数 = VFPHelper.GetNumberOfDecimalPlaces(value);
@@ -207,9 +207,9 @@ namespace BRIVEVAN.Framework.ControlUtil
                     }
                     else
                     {
-                        int maxValue = dt.AsEnumerable().Where(p => !string.IsNullOrEmpty(p.Field<string>(dataType.原字段名称))).Select(p => p.Field<string>(dataType.原字段名称).Length).Max();
+                        int maxValue = dt.AsEnumerable().Where(p => !string.IsNullOrEmpty(p[dataType.原字段名称].ToString())).Select(p => p[dataType.原字段名称].ToString().Length).DefaultIfEmpty().Max();
                         dataType.原字段宽度 = maxValue;//原字段类型字符型
-                        int maxLength = dt.AsEnumerable().Where(p => !string.IsNullOrEmpty(p.Field<string>(dataType.原字段名称))).Select(p => p.Field<string>(dataType.原字段名称).Length).Max();
+                        int maxLength = dt.AsEnumerable().Where(p => !string.IsNullOrEmpty(p[dataType.原字段名称].ToString())).Select(p => p[dataType.原字段名称].ToString().Length).DefaultIfEmpty().Max();
                         dataType.新字段宽度 = maxLength > 20 ? maxLength : 20;//新字段宽度设置
                     }
                     listDataTypes.Add(dataType);
@@ -484,6 +484,7 @@ namespace BRIVEVAN.Framework.ControlUtil
                     length += 1; //否则length的值加1
                 }
             }
+            length -= str.Count(c => c == '?'); //字符串中原有的问号只占一个字节
             return length;
         }
 

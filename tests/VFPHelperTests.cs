@@ -106,6 +106,17 @@ namespace BRIVEVAN.Framework.ControlUtil.Tests
             Assert.Equal(new[] { 20, 10, 8, 4, 1, 8 }, types.Select(t => t.新字段宽度));
             Assert.Equal(2, types[1].新字段小数位数);
             Assert.Empty(VFPHelper.GetDataTypesFromDT(Sheet().Clone()));
+
+            DataTable odd = new DataTable();
+            odd.Columns.Add("big", typeof(decimal));
+            odd.Columns.Add("loss", typeof(decimal));
+            odd.Columns.Add("blank", typeof(string));
+            odd.Columns.Add("serial", typeof(long));
+            odd.Rows.Add(DBNull.Value, -123.5m, "", 12345678901L);
+            odd.Rows.Add(5000000000m, 5m, null, DBNull.Value);
+            types = VFPHelper.GetDataTypesFromDT(odd);
+            Assert.Equal(new[] { 10, 4, 0, 11 }, types.Select(t => t.原字段宽度));
+            Assert.Equal(new[] { 10, 10, 20, 20 }, types.Select(t => t.新字段宽度));
         }
 
         [Fact]
