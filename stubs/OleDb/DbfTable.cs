@@ -149,7 +149,8 @@ namespace System.Data.OleDb
 
         public int Index(string name)
         {
-            int index = Fields.FindIndex(f => f.Name.Equals(Cut(name, 10), StringComparison.OrdinalIgnoreCase));
+            string fieldName = Cut(name, 10);
+            int index = Fields.FindIndex(f => f.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase));
             if (index < 0)
             {
                 throw new InvalidOperationException("SQL: Column '" + name + "' is not found in " + Path + ".");
