@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.OleDb;
 using System.Globalization;
 using System.IO;
-using System.Data.SqlClient;
 
 namespace BRIVEVAN.Framework.ControlUtil
 {
@@ -172,20 +171,19 @@ namespace BRIVEVAN.Framework.ControlUtil
                     string columnType = dt.Columns[i].DataType.Name;
                     DataType dataType = new DataType();
                     dataType.原字段名称 = dt.Columns[i].ColumnName;
-                    dataType.原字段类型 = dt.Columns[i].DataType.Name.ToString();
+                    dataType.原字段类型 = columnType;
                     dataType.新字段名称 = dt.Columns[i].ColumnName;
                     dataType.新字段类型 = dataType.原字段类型;
-                    if (columnType.ToString().ToLower() == "decimal")//原字段类型数值型
+                    if (columnType.ToLower() == "decimal")//原字段类型数值型
                     {
-                        int maxLength = dt.AsEnumerable().Select(p => decimal.Truncate(p.Field<decimal?>(dataType.原字段名称) ?? 0).ToString().Length).Max();
-                        dataType.原字段宽度 = maxLength;
+                        dataType.原字段宽度 = dt.AsEnumerable().Select(p => decimal.Truncate(p.Field<decimal?>(dataType.原字段名称) ?? 0).ToString().Length).Max();
                         double value;
                         double.TryParse(dt.Rows[0][i].ToString(), out value);
                         dataType.原字段小数位数 = VFPHelper.GetNumberOfDecimalPlaces(value);
                         dataType.新字段宽度 = 10;
                         dataType.新字段小数位数 = 2;                        
                     }
-                    else if (columnType.ToString().ToLower() == "double")//原字段类型双精度
+                    else if (columnType.ToLower() == "double")//原字段类型双精度
                     {                        
                         dataType.原字段宽度 = 8;
                         double value;
@@ -193,15 +191,15 @@ namespace BRIVEVAN.Framework.ControlUtil
                         dataType.原字段小数位数 = VFPHelper.GetNumberOfDecimalPlaces(value);
                         dataType.新字段宽度 = 8;
                     }
-                    else if (columnType.ToString().ToLower() == "int32")//原字段类型整型
+                    else if (columnType.ToLower() == "int32")//原字段类型整型
                     {
                         dataType.新字段宽度 = 4;
                     }
-                    else if (columnType.ToString().ToLower() == "datetime")//原字段类型日期
+                    else if (columnType.ToLower() == "datetime")//原字段类型日期
                     {
                         dataType.新字段宽度 = 8;
                     }
-                    else if (columnType.ToString().ToLower() == "boolean")//原字段类型逻辑
+                    else if (columnType.ToLower() == "boolean")//原字段类型逻辑
                     {
                         dataType.新字段宽度 = 4;
                     }
@@ -209,8 +207,7 @@ namespace BRIVEVAN.Framework.ControlUtil
                     {
                         int maxValue = dt.AsEnumerable().Where(p => !string.IsNullOrEmpty(p[dataType.原字段名称].ToString())).Select(p => p[dataType.原字段名称].ToString().Length).DefaultIfEmpty().Max();
                         dataType.原字段宽度 = maxValue;//原字段类型字符型
-                        int maxLength = dt.AsEnumerable().Where(p => !string.IsNullOrEmpty(p[dataType.原字段名称].ToString())).Select(p => p[dataType.原字段名称].ToString().Length).DefaultIfEmpty().Max();
-                        dataType.新字段宽度 = maxLength > 20 ? maxLength : 20;//新字段宽度设置
+                        dataType.新字段宽度 = maxValue > 20 ? maxValue : 20;//新字段宽度设置
                     }
                     listDataTypes.Add(dataType);
                 }
@@ -253,7 +250,7 @@ namespace BRIVEVAN.Framework.ControlUtil
             {
                 var p = listDataTypes.Where(t => t.原字段名称 == item).FirstOrDefault();
                 string dataType = p.新字段类型;
-                if (dataType.ToString().ToLower() == "数值型")//原字段类型数值型
+                if (dataType.ToLower() == "数值型")//原字段类型数值型
                 {
                     columnNames.Append("cast(" + item + " as n(" + p.新字段宽度 + "," + p.新字段小数位数 + ")) as " + item + ",");
                 }
