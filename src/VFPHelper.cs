@@ -143,15 +143,15 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// <returns></returns>
         private static List<string> GetColumnsByDataTable(DataTable dt)
         {
-            List<string> dictP = new List<string>();
+            List<string> columnNames = new List<string>();
             if (dt.Columns.Count > 0)
             {
                 for (int i = 0; i < dt.Columns.Count; i++)
                 {
-                    dictP.Add(dt.Columns[i].ColumnName.ToLower());
+                    columnNames.Add(dt.Columns[i].ColumnName.ToLower());
                 }
             }
-            return dictP;
+            return columnNames;
         }
 
         #endregion
@@ -322,7 +322,7 @@ namespace BRIVEVAN.Framework.ControlUtil
             string sql = "creat table " + saveFilePath + " (" + columnNames.Substring(0, columnNames.Length - 1) + ")";
             sqls.Add(sql);
             // 每1000行数据插入dbf表格
-            string columnNames1 = string.Empty;
+            string insertColumns = string.Empty;
             string dbfFieldValues = string.Empty;
             StringBuilder sbColumn = new StringBuilder();
             StringBuilder sbValue = new StringBuilder();
@@ -330,7 +330,7 @@ namespace BRIVEVAN.Framework.ControlUtil
             {
                 sbColumn.Append(dataType.新字段名称.Trim() + ",");
             }
-            columnNames1 = sbColumn.ToString().Substring(0, sbColumn.ToString().Length - 1);
+            insertColumns = sbColumn.ToString().Substring(0, sbColumn.ToString().Length - 1);
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 sbValue = new StringBuilder();
@@ -367,11 +367,11 @@ namespace BRIVEVAN.Framework.ControlUtil
                         {
                             if (!string.IsNullOrEmpty(fieldValue))
                             {
-                                decimal dTime;
-                                isOk = decimal.TryParse(fieldValue, out dTime);
+                                decimal decimalValue;
+                                isOk = decimal.TryParse(fieldValue, out decimalValue);
                                 if (isOk)
                                 {
-                                    sbValue.Append(dTime.ToString(CultureInfo.InvariantCulture) + ",");
+                                    sbValue.Append(decimalValue.ToString(CultureInfo.InvariantCulture) + ",");
                                 }
                             }
                             else
@@ -384,11 +384,11 @@ namespace BRIVEVAN.Framework.ControlUtil
                         {
                             if (!string.IsNullOrEmpty(fieldValue))
                             {
-                                double dTime;
-                                isOk = double.TryParse(fieldValue, out dTime);
+                                double doubleValue;
+                                isOk = double.TryParse(fieldValue, out doubleValue);
                                 if (isOk)
                                 {
-                                    sbValue.Append(dTime.ToString("R", CultureInfo.InvariantCulture) + ",");
+                                    sbValue.Append(doubleValue.ToString("R", CultureInfo.InvariantCulture) + ",");
                                 }
                             }
                             else
@@ -401,11 +401,11 @@ namespace BRIVEVAN.Framework.ControlUtil
                         {
                             if (!string.IsNullOrEmpty(fieldValue))
                             {
-                                int dTime;
-                                isOk = int.TryParse(fieldValue, out dTime);
+                                int intValue;
+                                isOk = int.TryParse(fieldValue, out intValue);
                                 if (isOk)
                                 {
-                                    sbValue.Append(dTime.ToString(CultureInfo.InvariantCulture) + ",");
+                                    sbValue.Append(intValue.ToString(CultureInfo.InvariantCulture) + ",");
                                 }
                             }
                             else
@@ -416,12 +416,12 @@ namespace BRIVEVAN.Framework.ControlUtil
                         }
                         else if (dataType.新字段类型 == "逻辑型")
                         {
-                            bool dTime;
-                            isOk = bool.TryParse(fieldValue, out dTime);
+                            bool boolValue;
+                            isOk = bool.TryParse(fieldValue, out boolValue);
                             if (isOk)
                             {
-                                string bTime = Convert.ToBoolean(fieldValue) == false ? ".f." : ".t.";
-                                sbValue.Append(bTime + ",");
+                                string boolText = boolValue == false ? ".f." : ".t.";
+                                sbValue.Append(boolText + ",");
                             }
                             else
                             {
@@ -443,7 +443,7 @@ namespace BRIVEVAN.Framework.ControlUtil
                 if (isOk)
                 {
                     dbfFieldValues = sbValue.ToString().Substring(0, sbValue.ToString().Length - 1);
-                    sqls.Add("insert into " + saveFilePath + " (" + columnNames1 + ") values (" + dbfFieldValues + ")");
+                    sqls.Add("insert into " + saveFilePath + " (" + insertColumns + ") values (" + dbfFieldValues + ")");
                     if (sqls.Count > 0 && sqls.Count % 1000 == 0)
                     {
                         VFPHelper.ExecuteTransaction(sqls.ToArray());
@@ -532,52 +532,52 @@ namespace BRIVEVAN.Framework.ControlUtil
         /// </summary>
         public static int GetNumberOfDecimalPlaces(double decimalV)
         {
-            int fieldWidth = 0; 
+            int decimalPlaces = 0;
             string[] values = decimalV.ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);//判断是否为小数
             if (values.Length == 2 && values[1].Length > 0 && !values[1].ToUpper().Contains("E"))
             {
-                int indexFW = values[1].Length - 1;
+                int lastNonZero = values[1].Length - 1;
                 do
                 {
-                    if (values[1][indexFW] == '0')
+                    if (values[1][lastNonZero] == '0')
                     {
-                        indexFW--;
+                        lastNonZero--;
                     }
                     else
                     {
                         break;
                     }
                 }
-                while (indexFW >= 0);
-                fieldWidth = indexFW + 1;
+                while (lastNonZero >= 0);
+                decimalPlaces = lastNonZero + 1;
             }
             else
             {
                 values = decimalV.ToString().Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
                 if (values.Length == 2 && values[1].Length > 0)
                 {
-                    fieldWidth = int.Parse(values[1]);
+                    decimalPlaces = int.Parse(values[1]);
                 }
                 values = values[0].Substring(0, values[0].Length - 1).Split('.');
                 if (values.Length == 2 && values[1].Length > 0)
                 {
-                    int indexFW = values[1].Length - 1;
+                    int lastNonZero = values[1].Length - 1;
                     do
                     {
-                        if (values[1][indexFW] == '0')
+                        if (values[1][lastNonZero] == '0')
                         {
-                            indexFW--;
+                            lastNonZero--;
                         }
                         else
                         {
                             break;
                         }
                     }
-                    while (indexFW >= 0);
-                    fieldWidth = fieldWidth + indexFW + 1;
+                    while (lastNonZero >= 0);
+                    decimalPlaces = decimalPlaces + lastNonZero + 1;
                 }
             }
-                return fieldWidth;
+            return decimalPlaces;
         }
 
         #endregion
