@@ -172,7 +172,11 @@ namespace System.Data.OleDb
                 {
                     string alias = Name();
                     Func<DbfField> named = fields[fields.Count - 1];
-                    fields[fields.Count - 1] = () => new DbfField(alias, named().Type, named().Width, named().Decimals);
+                    fields[fields.Count - 1] = () =>
+                    {
+                        DbfField field = named();
+                        return new DbfField(alias, field.Type, field.Width, field.Decimals);
+                    };
                 }
                 if (!Accept(","))
                 {
